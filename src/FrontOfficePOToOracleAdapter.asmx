@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="FrontOfficePOToOracleAdapter.asmx.cs" Class="FrontOfficePOToOracleAdapter.FrontOfficePOToOracleAdapter" %>
