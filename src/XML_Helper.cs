@@ -59,6 +59,11 @@ public class XmlHelper
 		{
 			if (xmlDocReader != null) ((IDisposable)xmlDocReader).Dispose();
 		}
+
+		if (validationError != "")
+		{
+			throw new ApplicationException("Error validating XML against schema " + strXsdPath + ":" + validationError);
+		}
 	}
     
 	public string GetElement(string xPath, XmlNode xmlNode, XmlNamespaceManager nsmgr)
