@@ -9,7 +9,6 @@ namespace Biomni.Directa.Sdk.V1.Request
 
     public class Request
     {
-        public int Id { get; set; }
         public RequestType RequestType { get; set; }
     }
 }
@@ -36,7 +35,7 @@ namespace Biomni.Directa.Sdk.V1.Services
         public Request.Request GetRequest(int requestId)
         {
             var node = FindRequest(requestId);
-            return new Request.Request { Id = requestId, RequestType = new Request.RequestType { Code = node.GetAttribute("RequestTypeCode") } };
+            return new Request.Request { RequestType = new Request.RequestType { Code = node.GetAttribute("RequestTypeCode") } };
         }
 
         public string GetRequestHeaderFieldValue(int requestId, string fieldCode)
