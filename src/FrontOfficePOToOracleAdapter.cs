@@ -5,6 +5,7 @@ namespace FrontOfficePOToOracleAdapter
     using Biomni.Directa.Sdk.V1.Services;
     using Oracle.DataAccess.Client;
     using System.Collections.Generic;
+    using System.Globalization;
 
     public class FrontOfficePOToOracleAdapterBusinessObjects
     {
@@ -205,7 +206,7 @@ namespace FrontOfficePOToOracleAdapter
             }
             if (fieldType == "N")
             {
-                returnValue = returnValue + fieldValue + ",";
+                returnValue = returnValue + decimal.Parse(fieldValue, NumberStyles.Float, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture) + ",";
             }
             if (fieldType == "D")
             {

@@ -91,10 +91,13 @@ public class FulfilmentHookTests
         Assert.Equal(0, Rows("PO_HEADERS_IFACE", unknownType));
         Assert.Equal(0, Rows("PO_LINES_IFACE", unknownType));
 
-        var emptyQuantity = "E" + DateTime.Now.Ticks;
-        var fault = Assert.Throws<WebException>(() => Execute(1001, emptyQuantity, "1", ""));
-        Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)fault.Response).StatusCode);
-        Assert.Equal(0, Rows("PO_HEADERS_IFACE", emptyQuantity));
-        Assert.Equal(0, Rows("PO_LINES_IFACE", emptyQuantity));
+        foreach (var quantity in new[] { "", "2-3" })
+        {
+            var badQuantity = "E" + DateTime.Now.Ticks;
+            var fault = Assert.Throws<WebException>(() => Execute(1001, badQuantity, "1", quantity));
+            Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)fault.Response).StatusCode);
+            Assert.Equal(0, Rows("PO_HEADERS_IFACE", badQuantity));
+            Assert.Equal(0, Rows("PO_LINES_IFACE", badQuantity));
+        }
     }
 }
