@@ -134,6 +134,19 @@ public class helper
         {
             val = xHelper.GetElement(fieldCode.Replace("{", "").Replace("}", ""), xmlDoc, nsmgr);
         }
+        else if (fieldCode.Contains("*") && !fieldCode.Contains("\\"))
+        {
+            string ifieldCode = fieldCode.Replace("*", "").Replace("{", "").Replace("}", "");
+
+            if (clientId > 0)
+            {
+                val = dapi.GetIntegrationSettingValueForClient(clientId, "NetBackup", ifieldCode);
+            }
+            else
+            {
+                val = dapi.GetIntegrationSettingValue("NetBackup", ifieldCode);
+            }
+        }
         else
         {
             XmlNodeList hNodes = xmlDoc.GetElementsByTagName("RequestHeader");
@@ -159,19 +172,6 @@ public class helper
                             {
                                 val = getUDFFromXml(parts[0], field.SelectSingleNode("n:SingleValueType/n:Value", nsmgr).InnerText, parts[1]);
                             }
-                        }
-                    }
-                    else if (fieldCode.Contains("*"))
-                    {
-                        string ifieldCode = fieldCode.Replace("*", "").Replace("{", "").Replace("}", "");
-
-                        if (clientId > 0)
-                        {
-                            val = dapi.GetIntegrationSettingValueForClient(clientId, "NetBackup", ifieldCode);
-                        }
-                        else
-                        {
-                            val = dapi.GetIntegrationSettingValue("NetBackup", ifieldCode);
                         }
                     }
                     else if (fieldCode.Contains(":"))

@@ -127,7 +127,9 @@ public class HelperTests
         var h = new helper();
         Assert.Equal("R-1001", h.ProcessTag(doc, "n:bXML/n:Request/n:RequestHeader/n:RequestNumber", nsmgr, false, dapi, 0));
         Assert.Equal("Dock 4", h.ProcessTag(doc, "{delivery\\Location}", nsmgr, false, dapi, 0));
-        Assert.Equal("backup.example.com", h.ProcessTag(doc, "*Server*", nsmgr, false, dapi, 0));
+        var noUserFields = new XmlDocument();
+        noUserFields.LoadXml("<bXML xmlns=\"http://www.biomni.com/Schemas\"><Request><RequestHeader /></Request></bXML>");
+        Assert.Equal("backup.example.com", h.ProcessTag(noUserFields, "*Server*", nsmgr, false, dapi, 0));
         Assert.Equal("client7-backup.example.com", h.ProcessTag(doc, "*Server*", nsmgr, false, dapi, 7));
         Assert.Equal("24/12/2026", h.ProcessTag(doc, "NEEDBY:dd/MM/yyyy", nsmgr, false, dapi, 0));
         Assert.Equal("Acme", h.ProcessTag(doc, "Supplier", nsmgr, true, dapi, 0));
