@@ -16,7 +16,7 @@ public class FulfilmentHookTests
         var items = "";
         foreach (var quantity in quantities)
         {
-            items += "<RequestItem><Quantity>" + quantity + "</Quantity><PartNumber>P-" + quantity + "</PartNumber><PartDescription>Part 'A'</PartDescription></RequestItem>";
+            items += "<RequestItem><Quantity>" + quantity + "</Quantity><PartNumber>P-" + quantity + "</PartNumber><PartDescription>Part 'A' 1\\2</PartDescription></RequestItem>";
         }
         var requestXml = "<bXML xmlns=\"http://www.biomni.com/Schemas\"><Request><RequestHeader><RequestNumber>" + requestNumber
             + "</RequestNumber></RequestHeader><RequestItems>" + items + "</RequestItems></Request></bXML>";
@@ -70,7 +70,7 @@ public class FulfilmentHookTests
             header.Close();
 
             var lines = new MySqlCommand("SELECT MESSAGE_ID, LINE_NUM, RECORD_TYPE, COALESCE(QUANTITY, 0), COALESCE(PART_NUMBER, ''), COALESCE(DESCRIPTION, '') FROM PO_LINES_IFACE WHERE REQUEST_NUMBER = '" + requestNumber + "' ORDER BY LINE_NUM", connection).ExecuteReader();
-            var expected = new[] { "1 H 0  ", "2 L 2 P-2 Part 'A'", "3 L 5 P-5 Part 'A'" };
+            var expected = new[] { "1 H 0  ", "2 L 2 P-2 Part 'A' 1\\2", "3 L 5 P-5 Part 'A' 1\\2" };
             foreach (var line in expected)
             {
                 Assert.True(lines.Read());
