@@ -48,16 +48,10 @@ public class XmlHelper
 		settings.ValidationEventHandler += new ValidationEventHandler((sender, args) => validationError = validationError + args.Message + ";");
 
         System.IO.StringReader stringReader = new System.IO.StringReader(xmlNode.OuterXml);
-		XmlReader xmlDocReader = XmlReader.Create(stringReader, settings);
-
-		try
+		using (XmlReader xmlDocReader = XmlReader.Create(stringReader, settings))
 		{
-			while (xmlDocReader.Read()) { };
+			while (xmlDocReader.Read()) { }
 			xmlDocReader.Close();
-		}
-		finally
-		{
-			if (xmlDocReader != null) ((IDisposable)xmlDocReader).Dispose();
 		}
 
 		if (validationError != "")
