@@ -11,14 +11,14 @@ namespace FrontOfficePOToOracleAdapter
     {
         public void ProcessFulfilmentHook(string dapiUri, int requestId, XmlDocument xmlRequest)
         {
-            var helper = new XmlHelper();
+            var xmlHelper = new XmlHelper();
             var myHelper = new helper();
             var directaApi = DirectaApi.CreateUsingAnonymousAuthentication(dapiUri);
             var Request = directaApi.GetRequest(requestId);
             var nsmgrRequest = new XmlNamespaceManager(xmlRequest.NameTable);
             nsmgrRequest.AddNamespace("n", "http://www.biomni.com/Schemas");
 
-            var xmlConfig = helper.GetXmlFileRelative("xml\\FulfilmentConfiguration.xml");
+            var xmlConfig = xmlHelper.GetXmlFileRelative("xml\\FulfilmentConfiguration.xml");
             var nsmgrConfig = new XmlNamespaceManager(xmlConfig.NameTable);
             nsmgrConfig.AddNamespace("n", "http://www.biomni.com/Schemas");
 
@@ -32,22 +32,22 @@ namespace FrontOfficePOToOracleAdapter
                 using (var oracleDBConnection = new OracleConnection(oracleConnectionString))
                 {
                     oracleDBConnection.Open();
-                    var cmd = new OracleCommand(helper.GetElement("n:GetNextMessageIDSql", currConfigNode, nsmgrConfig), oracleDBConnection);
+                    var cmd = new OracleCommand(xmlHelper.GetElement("n:GetNextMessageIDSql", currConfigNode, nsmgrConfig), oracleDBConnection);
                     var messageId = cmd.ExecuteScalar().ToString();
 
                     myHelper.writeTrace("Oracle Message ID", messageId);
 
                     //Process Header.
                     var headerConfigNode = currConfigNode.SelectSingleNode("n:Header", nsmgrConfig);
-                    var headerSQL = helper.GetElement("n:SQL", headerConfigNode, nsmgrConfig);
+                    var headerSQL = xmlHelper.GetElement("n:SQL", headerConfigNode, nsmgrConfig);
                     var headerMappings = headerConfigNode.SelectNodes("n:Mappings/n:Map", nsmgrConfig);
                     string headerSQLFields = "(";
                     string headerSQLFieldValues = "(";
                     foreach (XmlNode map in headerMappings)
                     {
-                        string type = helper.GetElement("n:Type", map, nsmgrConfig);
-                        string sqlFieldName = helper.GetElement("n:SQLFieldName", map, nsmgrConfig);
-                        string source = helper.GetElement("n:Source", map, nsmgrConfig);
+                        string type = xmlHelper.GetElement("n:Type", map, nsmgrConfig);
+                        string sqlFieldName = xmlHelper.GetElement("n:SQLFieldName", map, nsmgrConfig);
+                        string source = xmlHelper.GetElement("n:Source", map, nsmgrConfig);
                         string sqlValue = ProcessField(source, xmlRequest, nsmgrRequest, requestId, directaApi, messageId, 0);
 
                         headerSQLFields = headerSQLFields + sqlFieldName + ",";
@@ -62,16 +62,16 @@ namespace FrontOfficePOToOracleAdapter
 
                     //Process Lines and LineRecords.
                     var linesConfigNode = currConfigNode.SelectSingleNode("n:Lines", nsmgrConfig);
-                    var linesHeaderSQL = helper.GetElement("n:LineSQL", linesConfigNode, nsmgrConfig);
+                    var linesHeaderSQL = xmlHelper.GetElement("n:LineSQL", linesConfigNode, nsmgrConfig);
                     var linesHeaderMappings = linesConfigNode.SelectNodes("n:HeaderRecord/n:Mappings/n:Map", nsmgrConfig);
                     string linesHeaderSQLFields = "(";
                     string linesHeaderSQLFieldValues = "(";
 
                     foreach (XmlNode map in linesHeaderMappings)
                     {
-                        string type = helper.GetElement("n:Type", map, nsmgrConfig);
-                        string sqlFieldName = helper.GetElement("n:SQLFieldName", map, nsmgrConfig);
-                        string source = helper.GetElement("n:Source", map, nsmgrConfig);
+                        string type = xmlHelper.GetElement("n:Type", map, nsmgrConfig);
+                        string sqlFieldName = xmlHelper.GetElement("n:SQLFieldName", map, nsmgrConfig);
+                        string source = xmlHelper.GetElement("n:Source", map, nsmgrConfig);
                         string sqlValue = ProcessField(source, xmlRequest, nsmgrRequest, requestId, directaApi, messageId, 0);
                         linesHeaderSQLFields = linesHeaderSQLFields + sqlFieldName + ",";
                         linesHeaderSQLFieldValues += ProcessFieldValue(type, sqlValue);
@@ -87,15 +87,15 @@ namespace FrontOfficePOToOracleAdapter
                     int itemCount = 2;
                     foreach (XmlNode item in requestNodes)
                     {
-                        var linesLinesSQL = helper.GetElement("n:LineSQL", linesConfigNode, nsmgrConfig);
+                        var linesLinesSQL = xmlHelper.GetElement("n:LineSQL", linesConfigNode, nsmgrConfig);
                         var linesLineMappings = linesConfigNode.SelectNodes("n:LineRecords/n:Mappings/n:Map", nsmgrConfig);
                         string linesSQLFields = "(";
                         string linesSQLFieldValues = "(";
                         foreach (XmlNode map in linesLineMappings)
                         {
-                            string type = helper.GetElement("n:Type", map, nsmgrConfig);
-                            string sqlFieldName = helper.GetElement("n:SQLFieldName", map, nsmgrConfig);
-                            string source = helper.GetElement("n:Source", map, nsmgrConfig);
+                            string type = xmlHelper.GetElement("n:Type", map, nsmgrConfig);
+                            string sqlFieldName = xmlHelper.GetElement("n:SQLFieldName", map, nsmgrConfig);
+                            string source = xmlHelper.GetElement("n:Source", map, nsmgrConfig);
                             string sqlValue = "";
                             if (source.StartsWith("{n:bXML"))
                             {
@@ -153,7 +153,7 @@ namespace FrontOfficePOToOracleAdapter
         private string ProcessField(string fieldSource, XmlNode xmlRequest, XmlNamespaceManager nsMgrRequest, int requestId, DirectaApi directaApi, string messageId, int count)
         {
             var fieldValue = "";
-            var helper = new XmlHelper();
+            var xmlHelper = new XmlHelper();
             var myHelper = new helper();
 
             if (fieldSource.StartsWith("{"))
@@ -161,7 +161,7 @@ namespace FrontOfficePOToOracleAdapter
                 //We start with an N so it must be XML.
                 if (fieldSource.StartsWith("{n:"))
                 {
-                    fieldValue = helper.GetElement(CleanFieldSource(fieldSource), xmlRequest, nsMgrRequest);
+                    fieldValue = xmlHelper.GetElement(CleanFieldSource(fieldSource), xmlRequest, nsMgrRequest);
                 }
                 else if ((fieldSource == "{**MID**}") || (fieldSource == "{**COUNT**}"))
                 {
